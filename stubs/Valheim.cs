@@ -61,6 +61,10 @@ public class StatusEffect
 public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
+    public float m_autoPickupDelay = 0.5f;
+    private float m_spawnTime;
+
+    private void Awake() { m_spawnTime = Time.time; }
 
     /// <summary>Puts a world drop of the item's prefab holding `amount` with the item's metadata.</summary>
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
@@ -76,6 +80,7 @@ public class ItemDrop : MonoBehaviour
     public bool CanPickup(bool autoPickupDelay = true)
     {
         var nview = GetComponent<ZNetView>();
+        if (autoPickupDelay && Time.time - m_spawnTime < m_autoPickupDelay) return false;
         return nview && nview.IsValid() && nview.IsOwner();
     }
 
