@@ -11,7 +11,7 @@ namespace TigerPlates.Tests
 {
     public class JobTests
     {
-        private static World Start()
+        internal static World Start()
         {
             string dir = Path.Combine(Path.GetTempPath(), "tigerplates-empty");
             Directory.CreateDirectory(dir);

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using TigerPlatesExample;
 using UnityEngine;
@@ -9,12 +8,7 @@ namespace TigerPlates.Tests
 {
     public class RuleTests
     {
-        private static World Start()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "tigerplates-empty");
-            Directory.CreateDirectory(dir);
-            return World.Start(dir);
-        }
+        private static World Start() { return JobTests.Start(); }
 
         private static ItemDrop.ItemData Item(string name)
         {
