@@ -46,11 +46,11 @@ namespace TigerPlatesExample
                             break;
                         case "destroy": w.Crate.GetComponent<WearNTear>().Destroy(); break;
                         case "inv":
-                            foreach (var it in w.Player.GetInventory().GetAllItems()) Console.WriteLine(Describe(it, it.m_stack));
+                            foreach (var it in w.Player.GetInventory().GetAllItems()) Console.WriteLine(Describe(it));
                             break;
                         case "ground":
                             foreach (var d in UnityEngine.Object.FindObjectsOfType<ItemDrop>())
-                                Console.WriteLine(Describe(d.m_itemData, d.m_itemData.m_stack) + " at " + d.transform.position);
+                                Console.WriteLine(Describe(d.m_itemData) + " at " + d.transform.position);
                             break;
                         case "tree": Tree(w.Crate ? w.Crate.transform : null, ""); break;
                         default: Console.WriteLine("unknown command"); break;
@@ -66,9 +66,9 @@ namespace TigerPlatesExample
             }
         }
 
-        private static string Describe(ItemDrop.ItemData it, int n)
+        private static string Describe(ItemDrop.ItemData it)
         {
-            return Localization.instance.Localize(it.m_shared.m_name) + " x" + n + " q" + it.m_quality
+            return Localization.instance.Localize(it.m_shared.m_name) + " x" + it.m_stack + " q" + it.m_quality
                 + string.Concat(it.m_customData.Select(p => " " + p.Key + "=" + p.Value));
         }
 

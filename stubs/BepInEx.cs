@@ -68,12 +68,10 @@ namespace BepInEx.Configuration
         private readonly Dictionary<(string, string), string> _fromFile = new Dictionary<(string, string), string>();
         private readonly Dictionary<(string, string), ConfigEntryBase> _entries = new Dictionary<(string, string), ConfigEntryBase>();
 
-        public string ConfigFilePath { get; }
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ConfigFile(string configPath, bool saveOnInit)
         {
-            ConfigFilePath = configPath;
             if (!File.Exists(configPath)) return;
             string section = "";
             foreach (string raw in File.ReadAllLines(configPath))
@@ -98,7 +96,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
         {
             if (_entries.TryGetValue((section, key), out ConfigEntryBase have)) return (ConfigEntry<T>)have;
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
+            var entry = new ConfigEntry<T>(this, defaultValue, description);
             _entries[(section, key)] = entry;
             if (_fromFile.TryGetValue((section, key), out string text)) entry.SetSerializedValue(text);
             return entry;
@@ -115,18 +113,14 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigFile file, string section, string key, Type type, ConfigDescription description)
+        protected ConfigEntryBase(ConfigFile file, Type type, ConfigDescription description)
         {
             ConfigFile = file;
-            Section = section;
-            Key = key;
             SettingType = type;
             Description = description;
         }
 
         public ConfigFile ConfigFile { get; }
-        public string Section { get; }
-        public string Key { get; }
         public Type SettingType { get; }
         public ConfigDescription Description { get; }
         public abstract object BoxedValue { get; set; }
@@ -157,8 +151,8 @@ namespace BepInEx.Configuration
     {
         private T _value;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
-            : base(file, section, key, typeof(T), description)
+        internal ConfigEntry(ConfigFile file, T defaultValue, ConfigDescription description)
+            : base(file, typeof(T), description)
         {
             _value = Clamp(defaultValue);
         }

@@ -45,17 +45,11 @@ namespace Jotunn.Entities
 {
     public class CustomLocalization
     {
-        private readonly Dictionary<string, Dictionary<string, string>> _translations = new Dictionary<string, Dictionary<string, string>>();
-
-        /// <summary>Keeps the words; English ones reach the game's Localization at once.</summary>
+        /// <summary>English words reach the game's Localization at once; the game runs in English here.</summary>
         public void AddTranslation(ref string language, Dictionary<string, string> words)
         {
-            if (!_translations.TryGetValue(language, out var have)) _translations[language] = have = new Dictionary<string, string>();
-            foreach (var pair in words)
-            {
-                have[pair.Key] = pair.Value;
-                if (language == "English") Localization.instance.AddWord(pair.Key, pair.Value);
-            }
+            if (language != "English") return;
+            foreach (var pair in words) Localization.instance.AddWord(pair.Key, pair.Value);
         }
     }
 }

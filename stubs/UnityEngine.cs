@@ -629,7 +629,6 @@ namespace UnityEngine
         public void SetColor(string prop, Color c) { _props[prop] = c; }
         public void SetTexture(string prop, Texture t) { _props[prop] = t; }
         public void EnableKeyword(string keyword) { _keywords.Add(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return _keywords.Contains(keyword); }
     }
 
     public enum TextureFormat { RGBA32 = 4 }
@@ -656,7 +655,6 @@ namespace UnityEngine
         }
 
         public void SetPixels(Color[] colors) { _pixels = (Color[])colors.Clone(); }
-        public Color GetPixel(int x, int y) { return _pixels[y * width + x]; }
         public void Apply(bool updateMipmaps) { }
     }
 
