@@ -42,6 +42,8 @@ namespace TigerPlatesExample
             Localization loc = Localization.instance;
             loc.AddWord("msg_added", "Added");
             loc.AddWord("piece_noaccess", "You don't have access");
+            loc.AddWord("KEY_Use", "E");
+            loc.AddWord("KEY_AltPlace", "Left Shift");
 
             db.m_items.Add(Item("Wood", "Wood", ItemDrop.ItemData.ItemType.Material, 50, new Vector3(0.2f, 0.2f, 1f)));
             var meat = Item("CookedMeat", "Cooked meat", ItemDrop.ItemData.ItemType.Consumable, 20, new Vector3(0.3f, 0.12f, 0.2f));
