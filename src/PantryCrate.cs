@@ -39,6 +39,7 @@ namespace TigerPlates
         private bool _shownUpgraded;
         private float _nextScan;
         private readonly HashSet<ItemDrop> _seen = new HashSet<ItemDrop>();
+        private readonly List<Material> _tintedMats = new List<Material>();
 
         private static Material _plateMat;
         private static Color _plateMatColor;
@@ -146,6 +147,7 @@ namespace TigerPlates
             {
                 UnityEngine.Object.Destroy(_itemRoot.GetChild(i).gameObject);
             }
+            ReleaseTint();
 
             bool built = false;
             if (!string.IsNullOrEmpty(item))
@@ -185,13 +187,14 @@ namespace TigerPlates
 
         /// <summary>
         /// Give an upgraded food a gold warmth. The tint is applied to the renderer's own material copies,
-        /// so other displays of the same food are not affected.
+        /// so other displays of the same food are not affected; the copies are destroyed with the display.
         /// </summary>
-        private static void TintWarm(Transform root)
+        private void TintWarm(Transform root)
         {
             foreach (Renderer r in root.GetComponentsInChildren<Renderer>(true))
             {
                 Material[] mats = r.materials;
+                _tintedMats.AddRange(mats);
                 foreach (Material m in mats)
                 {
                     if (m == null)
@@ -211,6 +214,20 @@ namespace TigerPlates
                 }
                 r.materials = mats;
             }
+        }
+
+        private void ReleaseTint()
+        {
+            foreach (Material m in _tintedMats)
+            {
+                UnityEngine.Object.Destroy(m);
+            }
+            _tintedMats.Clear();
+        }
+
+        private void OnDestroy()
+        {
+            ReleaseTint();
         }
 
         private float BuildPlate(float diameter)
