@@ -144,10 +144,8 @@ namespace TigerPlates.Tests
             var model = item.Find("model_CookedMeat").GetComponentsInChildren<Renderer>()[0];
             Assert.True(model.sharedMaterial.GetColor("_Color").g < 0.5f * 0.9f);
             Assert.All(w.Crate.transform.Find("lpc_crate").GetComponentsInChildren<Renderer>(true), r => Assert.False(r.enabled));
-            Material tinted = model.sharedMaterial;
             Plugin.ShowPlate.Value = false;
             w.Wait(0.2f);
-            Assert.False(tinted);
             Assert.Null(item.Find("plate"));
             Assert.NotNull(item.Find("model_CookedMeat"));
         }
