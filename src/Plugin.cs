@@ -191,7 +191,7 @@ namespace TigerPlates
                     UnityEngine.Object.DestroyImmediate(c);
 
                 // Wrapper that holds the chest's vanilla children so they can be scaled as one.
-                var wrapper = new GameObject("lpc_crate").transform;
+                var wrapper = new GameObject(PantryCrate.CrateChildName).transform;
                 wrapper.SetParent(_prefab.transform, false);
                 // Children are gathered into a list first, because reparenting them while
                 // enumerating the transform would change the collection being looped over; the new
@@ -209,7 +209,7 @@ namespace TigerPlates
                 // Empty anchor on the unscaled root, so anything placed under it isn't shrunk by
                 // the crate scale; it copies the prefab's layer so it renders and collides like
                 // the crate.
-                var item = new GameObject("lpc_item").transform;
+                var item = new GameObject(PantryCrate.ItemChildName).transform;
                 item.SetParent(_prefab.transform, false);
                 item.gameObject.layer = _prefab.layer;
 
