@@ -152,13 +152,13 @@ namespace TigerPlates
             bool built = false;
             if (!string.IsNullOrEmpty(item))
             {
-                float food = Plugin.ItemDisplaySize.Value;
-                float plateDiameter = BuildPlate(food * Plugin.PlateScale.Value);
-                // the food is fitted slightly inside the plate, so a rim shows at the edge.
-                float fit = plateDiameter > 0f ? plateDiameter * 0.85f : 0f;
+                float foodSize = Plugin.ItemDisplaySize.Value;
+                float plateTop = BuildPlate(foodSize * Plugin.PlateScale.Value);
+                // the food's base sits a little below the plate's surface, so it rests in the dish.
+                float foodBase = plateTop > 0f ? plateTop * 0.85f : 0f;
 
                 int firstChild = _itemRoot.childCount;
-                built = ItemModelBuilder.Build(item, _itemRoot, food, fit, false) > 0f;
+                built = ItemModelBuilder.Build(item, _itemRoot, foodSize, foodBase, false) > 0f;
                 if (built && _shownUpgraded && Plugin.UpgradedTint.Value)
                 {
                     for (int i = firstChild; i < _itemRoot.childCount; i++)
