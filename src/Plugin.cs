@@ -144,7 +144,7 @@ namespace TigerPlates
         private static void AddLocalization()
         {
             var l = LocalizationManager.Instance.GetLocalization();
-            string engItems = "English";
+            string language = "English";
             var en = new Dictionary<string, string>
             {
                 { "piece_vexor_pantrycrate", "Pantry Crate" },
@@ -168,7 +168,7 @@ namespace TigerPlates
             };
             // Keys are stored without the "$" that piece names use to refer to them in
             // CreatePrefab.
-            l.AddTranslation(ref engItems, en);
+            l.AddTranslation(ref language, en);
         }
 
         private void CreatePrefab()
