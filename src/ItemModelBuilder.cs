@@ -21,8 +21,8 @@ namespace TigerPlates
         /// </summary>
         private static readonly Vector2[] PlateProfile =
         {
-            new Vector2(0f, 0.03f),
-            new Vector2(0.39f, 0.03f),
+            new Vector2(0f, PlateSurfaceY),
+            new Vector2(0.39f, PlateSurfaceY),
             new Vector2(0.46f, 0.055f),
             new Vector2(0.50f, 0.062f),
             new Vector2(0.50f, 0.05f),
